@@ -64,14 +64,14 @@ namespace eFactura
             if (isValidareXML) // Apel ValidareXML()
             {
                 ANAF_FunctionaName = @"prod/FCTEL/rest/validare";
-                ANAF_FuncationHeader = @"https://api.anaf.ro/" + ANAF_FunctionaName + @"/" + xmlStandard.ToUpper();
+                ANAF_FuncationHeader = SETARI_URL_API + ANAF_FunctionaName + @"/" + xmlStandard.ToUpper();
             }
             else // Apel XML2PDF()
             {
                 ANAF_FunctionaName = @"prod/FCTEL/rest/transformare";
                 // With xmlNoValidation the path gets a trailing "/DA". For example, FCN becomes
                 // ".../transformare/FCN/DA".
-                ANAF_FuncationHeader = @"https://api.anaf.ro/" + ANAF_FunctionaName + @"/" + xmlStandard.ToUpper() + (xmlNoValidation ? "/DA" : string.Empty);
+                ANAF_FuncationHeader = SETARI_URL_API + ANAF_FunctionaName + @"/" + xmlStandard.ToUpper() + (xmlNoValidation ? "/DA" : string.Empty);
             }            
 
             var MAX_TRIES = 0;
@@ -212,7 +212,7 @@ namespace eFactura
                                     NpgsqlCommand PostgreSQLCommand = new NpgsqlCommand { CommandText = @"select pr_efactura_validare_set_stare(@Param_ID_OPERATIE, @Param_STARE);" };
 
                                     PostgreSQLCommand.Parameters.Clear();
-                                    PostgreSQLCommand.Parameters.Add(new NpgsqlParameter { ParameterName = @"@Param_ID_OPERATIE", NpgsqlDbType = NpgsqlDbType.Bigint, Value = id_operatie });
+                                    PostgreSQLCommand.Parameters.Add(new NpgsqlParameter { ParameterName = @"@Param_ID_OPERATIE", NpgsqlDbType = NpgsqlDbType.Bigint, Value = Convert.ToInt64(id_operatie) });
                                     PostgreSQLCommand.Parameters.Add(new NpgsqlParameter { ParameterName = @"@Param_STARE", NpgsqlDbType = NpgsqlDbType.Text, Value = state }); // Daca nonAuthErr.Length > 0 atunci va avea valoare "nok"
 
                                     PG_ExecSQL(PostgreSQLCommand, MethodBase.GetCurrentMethod().Name);
@@ -267,7 +267,7 @@ namespace eFactura
 
                                         PostgreSQLCommand.Parameters.Clear();
                                         PostgreSQLCommand.Parameters.Add(new NpgsqlParameter { ParameterName = @"@Param_SURSA", NpgsqlDbType = NpgsqlDbType.Text, Value = "EFACTURA_VALIDARE_TRANSFORMARE" });
-                                        PostgreSQLCommand.Parameters.Add(new NpgsqlParameter { ParameterName = @"@Param_SURSA_ID", NpgsqlDbType = NpgsqlDbType.Bigint, Value = id_operatie });
+                                        PostgreSQLCommand.Parameters.Add(new NpgsqlParameter { ParameterName = @"@Param_SURSA_ID", NpgsqlDbType = NpgsqlDbType.Bigint, Value = Convert.ToInt64(id_operatie) });
                                         // PostgreSQL receives the same bytes as Base64 text, so
                                         // readers of that table must decode them.
                                         PostgreSQLCommand.Parameters.Add(new NpgsqlParameter { ParameterName = @"@Param_ANAF_ATASAMENT", NpgsqlDbType = NpgsqlDbType.Text, Value = Convert.ToBase64String(anaf_attachment) });
@@ -359,7 +359,7 @@ namespace eFactura
             // VAR_IS_TEST chooses the test or prod path; the same string is passed to
             // ANAF_API_CALLS_NEW.
             string comandaANAF = ((VAR_IS_TEST ? "test" : "prod") + @"/ETRANSPORT/ws/v1/upload");
-            string ANAF_FuncationHeader = @"https://api.anaf.ro/" + comandaANAF + @"/ETRANSP/" + CONN_CUI + @"/2";
+            string ANAF_FuncationHeader = SETARI_URL_API + comandaANAF + @"/ETRANSP/" + CONN_CUI + @"/2";
 
             int nRetvalHttpStatus = -1;
 
@@ -564,7 +564,7 @@ namespace eFactura
 
             // Days come before the CIF in the path. For example, nrZile 7 gives ".../lista/7/"
             // followed by cif.
-            string ANAF_FuncationHeader = @"https://api.anaf.ro/" + request + @"/" + nrZile.ToString() + @"/" + cif;
+            string ANAF_FuncationHeader = SETARI_URL_API + request + @"/" + nrZile.ToString() + @"/" + cif;
 
             int nRetvalHttpStatus = -1;
 

@@ -346,12 +346,6 @@ namespace eFactura
             return cmd;
         }
 
-        // Apelul unei proceduri: "execute procedure" pe Firebird, functie apelata cu "select" pe PostgreSQL.
-        private static string DB_Procedure(string apel)
-        {
-            return ((CONN_TYPE == TipBazaDate.Firebird) ? "execute procedure " : "select ") + apel;
-        }
-
         private static bool FB_ExecSQL(FbCommand cmd, string callSource)
         {
             return DB_ExecSQL(new FbConnection(CONN_CONNECTION_STRING), cmd, callSource);

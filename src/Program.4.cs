@@ -165,7 +165,7 @@ namespace eFactura
             byte[] xmlBody = Encoding.UTF8.GetBytes(XML);
             string ANAF_FuncationHeader = SETARI_URL_API + comandaANAF + @"?standard=" + (eFactura_XML_GetStandard(ref xmlBody) == "FCN" ? "CN" : "UBL") + @"&cif=" + CONN_CUI;
             string logHeader = "[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [ID e-Factura: " + id_efactura + "]";
-            string sqlRaspuns = DB_Procedure(@"pr_efactura_raspuns(@P0, @P1, @P2)");
+            string sqlRaspuns = ((CONN_TYPE == TipBazaDate.Firebird) ? "execute procedure " : "select ") + @"pr_efactura_raspuns(@P0, @P1, @P2)";
 
             if ((myToken.access_token.Length <= 0) || (XML.Length <= 0) || (id_efactura.Length <= 0))
                 return -1;

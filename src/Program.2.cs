@@ -25,7 +25,7 @@ namespace eFactura
         /// Sends one invoice XML to the service, either for validation or for conversion to PDF,
         /// and records the outcome against id_operatie. It makes up to 5 attempts. Is_OK is set
         /// only when validation answers "ok" or when a non-JSON (PDF) body comes back from the
-        /// conversion.
+        /// conversion with status 200.
         /// </summary>
         private static API_CALL_RESPONSE eFactura_XML2PDF_sau_ValidareXML(Token myToken, string id_operatie, bool isValidareXML, string xmlStandard, bool xmlNoValidation, byte[] xmlBody)
         {
@@ -156,6 +156,8 @@ namespace eFactura
                         }
                         else
                         {
+                            httpWebResponse.Close();
+
                             LogError("[" + MethodBase.GetCurrentMethod().Name + " - " + (isValidareXML ? "ValidareXML" : "XML2PDF") + "] [ID e-Factura: " + id_operatie + "] [XML Standard: " + xmlStandard + "] [XML NoValidation: " + (xmlNoValidation ? "true" : "false") + "]: HttpStatusCode = " + nHttpStatusCode.ToString() + " (" + result.ErrorMessage + ")");
 
                             Result.AddErrorMessage(result.ErrorMessage, nHttpStatusCode.ToString(), true, true);
@@ -178,7 +180,7 @@ namespace eFactura
                         if (responseAsString != null && responseAsString.Length > 0)
                         {
                             // A JSON body is the validation verdict or an error description. For a
-                            // conversion, a non-JSON body is taken as the PDF itself.
+                            // conversion answered with 200, a non-JSON body is taken as the PDF itself.
                             if (JSON_IsValid(responseAsString) == true)
                             {
                                 LogError("[" + MethodBase.GetCurrentMethod().Name + " - " + (isValidareXML ? "ValidareXML" : "XML2PDF") + "] [ID e-Factura: " + id_operatie + "] [XML Standard: " + xmlStandard + "] [XML NoValidation: " + (xmlNoValidation ? "true" : "false") + "]:" + Environment.NewLine + (responseAsString != null && responseAsString.Length > 0 ? responseAsString : "<EMPTY>"));
@@ -239,9 +241,9 @@ namespace eFactura
                                     System.IO.File.WriteAllBytes(@"eFactura.pdf", anaf_attachment);
                                 }
 
-                                // Validation always answers in JSON, so a non-JSON body here is an
-                                // error, not an attachment.
-                                if (isValidareXML)
+                                // Validation always answers in JSON and a PDF comes only with 200,
+                                // so any other non-JSON body here is an error, not an attachment.
+                                if (isValidareXML || (nHttpStatusCode != 200))
                                 {
                                     LogError("[" + MethodBase.GetCurrentMethod().Name + " - " + (isValidareXML ? "ValidareXML" : "XML2PDF") + "] [ID e-Factura: " + id_operatie + "] [XML Standard: " + xmlStandard + "] [XML NoValidation: " + (xmlNoValidation ? "true" : "false") + "]: HttpStatusCode = " + nHttpStatusCode.ToString() + " (Fisier JSON invalid)");
 
@@ -275,8 +277,7 @@ namespace eFactura
                                         PG_ExecSQL(PostgreSQLCommand, MethodBase.GetCurrentMethod().Name);
                                     }
 
-                                    // Set for any non-JSON body with status 200 or 404; the status
-                                    // code itself is not checked again here.
+                                    // Set for a non-JSON body with status 200.
                                     Result.Is_OK = true;
                                 }
 
@@ -443,6 +444,8 @@ namespace eFactura
                         }
                         else
                         {
+                            httpWebResponse.Close();
+
                             LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + httpStatusCode.ToString() + " (" + result.ErrorMessage + ")");
                         }
                     }
@@ -634,6 +637,8 @@ namespace eFactura
                         }
                         else
                         {
+                            httpWebResponse.Close();
+
                             LogError("[" + MethodBase.GetCurrentMethod().Name + "] [CIF: " + cif + "] [Nr. zile: " + nrZile.ToString() + "]: HttpStatusCode = " + httpStatusCode.ToString() + " (" + result.ErrorMessage + ")");
                         }
                     }

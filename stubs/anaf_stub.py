@@ -113,7 +113,7 @@ class Handler(BaseHTTPRequestHandler):
         match = re.fullmatch(r"/(prod|test)/ETRANSPORT/ws/v1/lista/(\d+)/([^/]+)", path)
         if match and method == "GET":
             return self.lista("e-Transport", match[3], match[2])
-        self.reply(404, {"status": 404, "error": "Not Found", "message": "Resursa inexistenta"})
+        self.reply(404, "404 Not Found", "text/plain")
 
     def oauth(self, method, function, query, form):
         if function == "authorize" and method == "GET":

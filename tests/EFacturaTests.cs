@@ -78,6 +78,28 @@ public class EFacturaTests
         Assert.Empty(Ef.Rows(fb, "select sursa_id from efactura_atasament"));
     }
 
+    [Fact]
+    public void Validare_WhenTheCallCannotBeRecorded_FailsEachRowWithoutWaiting()
+    {
+        Ef.NewTokens(false);
+        Rows(false, (1, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)),
+                    (2, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)),
+                    (3, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)));
+        Ef.Exec(false, "alter table anaf_api_calls rename to anaf_api_calls_old");
+        string log;
+        try
+        {
+            log = Ef.Start(Ef.Conn(false), "/E-FACTURA", "/E-FACTURA_VALIDARE", "/UID:" + Uid, "/SILENT").Log;
+        }
+        finally
+        {
+            Ef.Exec(false, "alter table anaf_api_calls_old rename to anaf_api_calls");
+        }
+
+        Assert.Equal(3, log.Split("(Apelul API nu a putut fi inregistrat in baza de date!)").Length - 1);
+        Assert.All(Ef.Rows(false, "select stare from efactura_validare"), r => Assert.Equal(DBNull.Value, r[0]));
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -97,5 +119,25 @@ public class EFacturaTests
         Assert.StartsWith("%PDF", pdf[0]);
         Assert.Contains("(Factura F-1)", pdf[0]);
         Assert.Contains("(Factura C-7)", pdf[1]);
+    }
+
+    [Fact]
+    public void Transformare_AnsweredNotFound_StoresNoPdf()
+    {
+        Ef.NewTokens(false);
+        Rows(false, (1, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)));
+        Ef.Exec(false, "update efactura_setari set url_api = @p0", Ef.Stub + "gresit/");
+        string log;
+        try
+        {
+            log = Ef.Start(Ef.Conn(false), "/E-FACTURA", "/E-FACTURA_TRANSFORMARE", "/UID:" + Uid, "/SILENT").Log;
+        }
+        finally
+        {
+            Ef.Exec(false, "update efactura_setari set url_api = @p0", Ef.Stub);
+        }
+
+        Assert.Contains("HttpStatusCode = 404 (Fisier JSON invalid)", log);
+        Assert.Empty(Ef.Rows(false, "select sursa_id from efactura_atasament"));
     }
 }

@@ -8,8 +8,6 @@ public class EFacturaTests
     const string Uid = "ABCDEFGHIJKLMNOPQRSTUVWXYZ012345";
     const string CreditNoteWithoutDate = """<CreditNote xmlns="urn:oasis:names:specification:ubl:schema:xsd:CreditNote-2" xmlns:cbc="urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2"><cbc:ID>C-7</cbc:ID></CreditNote>""";
 
-    static string NewCui() => "RO" + Random.Shared.Next(10_000_000, 99_999_999);
-
     [Fact]
     public void Upload_OnPostgreSQLWithAll_AnswersEachPendingInvoiceOnce()
     {
@@ -35,7 +33,7 @@ public class EFacturaTests
     public void Lista_OnFirebird_WritesTheUploadsOfTheCui_AndAnEmptyPeriodIsOK()
     {
         Ef.NewTokens(true);
-        string cui = NewCui();
+        string cui = Ef.NewCui();
         Ef.Exec(true, "delete from efactura");
         Ef.Exec(true, "insert into efactura (id_efactura, xml) values (1, @p0)", Ef.Invoice);
         Ef.Start(Ef.Conn(true, cui), "/E-FACTURA", "/UPLOAD", "/UID:NEW", "/SILENT");
@@ -46,7 +44,7 @@ public class EFacturaTests
         Assert.Contains("\"id_solicitare\": \"" + index + "\"", File.ReadAllText(Path.Combine(run.Dir, "eFactura.lista")));
         Assert.Contains("[eFactura_lista] [CIF: " + cui + "] [Nr. zile: 30]: OK", run.Log);
 
-        Run empty = Ef.Start(Ef.Conn(true, NewCui()), "/E-FACTURA", "/LISTA", "/UID:NEW", "/SILENT");
+        Run empty = Ef.Start(Ef.Conn(true, Ef.NewCui()), "/E-FACTURA", "/LISTA", "/UID:NEW", "/SILENT");
         Assert.Contains("Nu exista mesaje in ultimele 30 zile", File.ReadAllText(Path.Combine(empty.Dir, "eFactura.lista")));
         Assert.Matches(@"\[eFactura_lista\] \[CIF: RO[0-9]+\] \[Nr. zile: 30\]: OK", empty.Log);
     }
@@ -85,16 +83,9 @@ public class EFacturaTests
         Rows(false, (1, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)),
                     (2, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)),
                     (3, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)));
-        Ef.Exec(false, "alter table anaf_api_calls rename to anaf_api_calls_old");
-        string log;
-        try
-        {
-            log = Ef.Start(Ef.Conn(false), "/E-FACTURA", "/E-FACTURA_VALIDARE", "/UID:" + Uid, "/SILENT").Log;
-        }
-        finally
-        {
-            Ef.Exec(false, "alter table anaf_api_calls_old rename to anaf_api_calls");
-        }
+
+        string log = Ef.StartWhile(false, "alter table anaf_api_calls rename to anaf_api_calls_old", "alter table anaf_api_calls_old rename to anaf_api_calls",
+                                   Ef.Conn(false), "/E-FACTURA", "/E-FACTURA_VALIDARE", "/UID:" + Uid, "/SILENT").Log;
 
         Assert.Equal(3, log.Split("(Apelul API nu a putut fi inregistrat in baza de date!)").Length - 1);
         Assert.All(Ef.Rows(false, "select stare from efactura_validare"), r => Assert.Equal(DBNull.Value, r[0]));
@@ -126,16 +117,9 @@ public class EFacturaTests
     {
         Ef.NewTokens(false);
         Rows(false, (1, Uid, "FACT1", false, Encoding.UTF8.GetBytes(Ef.Invoice)));
-        Ef.Exec(false, "update efactura_setari set url_api = @p0", Ef.Stub + "gresit/");
-        string log;
-        try
-        {
-            log = Ef.Start(Ef.Conn(false), "/E-FACTURA", "/E-FACTURA_TRANSFORMARE", "/UID:" + Uid, "/SILENT").Log;
-        }
-        finally
-        {
-            Ef.Exec(false, "update efactura_setari set url_api = @p0", Ef.Stub);
-        }
+
+        string log = Ef.StartWhile(false, "update efactura_setari set url_api = url_api || 'gresit/'", "update efactura_setari set url_api = replace(url_api, 'gresit/', '')",
+                                   Ef.Conn(false), "/E-FACTURA", "/E-FACTURA_TRANSFORMARE", "/UID:" + Uid, "/SILENT").Log;
 
         Assert.Contains("HttpStatusCode = 404 (Fisier JSON invalid)", log);
         Assert.Empty(Ef.Rows(false, "select sursa_id from efactura_atasament"));

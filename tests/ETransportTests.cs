@@ -29,7 +29,7 @@ public class ETransportTests
     public void Lista_OnFirebird_WritesTheDeclarationsOfTheCui_AndAnEmptyPeriodIsOK()
     {
         Ef.NewTokens(true);
-        string cui = "RO" + Random.Shared.Next(10_000_000, 99_999_999);
+        string cui = Ef.NewCui();
         Ef.Exec(true, "delete from etransport");
         Ef.Exec(true, "insert into etransport (id_etransport, tip_trimitere, xml) values (1, 'NOTIFICARE', '<eTransport/>')");
         Ef.Start(Ef.Conn(true, cui), "/E-TRANSPORT", "/UID:NEW", "/SILENT");

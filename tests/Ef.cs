@@ -46,6 +46,22 @@ public static class Ef
         return new Run(psi.WorkingDirectory);
     }
 
+    /// <summary>Starts the program while the database holds the change, which undo takes back afterwards.</summary>
+    public static Run StartWhile(bool fb, string change, string undo, params string[] args)
+    {
+        Exec(fb, change);
+        try
+        {
+            return Start(args);
+        }
+        finally
+        {
+            Exec(fb, undo);
+        }
+    }
+
+    public static string NewCui() => "RO" + Random.Shared.Next(10_000_000, 99_999_999);
+
     /// <summary>A fresh token of each service the database serves, as /TOKEN_NEW stores it.</summary>
     public static void NewTokens(bool fb) => Assert.Contains("[Token_New] [eFactura]: OK", Start(Conn(fb), "/ALL", "/TOKEN_NEW", "/SILENT").Log);
 

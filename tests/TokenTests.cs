@@ -52,18 +52,12 @@ public class TokenTests
     public void RefusedSignIn_IsLoggedAndStoresNothing()
     {
         Ef.Exec(false, "delete from efactura_token");
-        Ef.Exec(false, "update efactura_setari set client_secret = 'gresit'");
-        try
-        {
-            string log = Ef.Start(Ef.Conn(false), "/E-FACTURA", "/TOKEN_NEW", "/SILENT").Log;
 
-            Assert.Contains("[Token_New] [eFactura]: ERROR (HttpStatusCode=400) invalid_client", log);
-            Assert.Contains("TOKEN_NEW - CERTIFICAT (E-FACTURA)] ERROR (HttpStatusCode=400)", log);
-            Assert.Empty(Tokens(false));
-        }
-        finally
-        {
-            Ef.Exec(false, "update efactura_setari set client_secret = 'secret-test'");
-        }
+        string log = Ef.StartWhile(false, "update efactura_setari set client_secret = 'gresit'", "update efactura_setari set client_secret = 'secret-test'",
+                                   Ef.Conn(false), "/E-FACTURA", "/TOKEN_NEW", "/SILENT").Log;
+
+        Assert.Contains("[Token_New] [eFactura]: ERROR (HttpStatusCode=400) invalid_client", log);
+        Assert.Contains("TOKEN_NEW - CERTIFICAT (E-FACTURA)] ERROR (HttpStatusCode=400)", log);
+        Assert.Empty(Tokens(false));
     }
 }

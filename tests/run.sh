@@ -23,10 +23,13 @@ fi
 
 # Xvfb: the program's MessageBox needs a display
 if ! pgrep -f "Xvfb $DISPLAY" >/dev/null; then
+  rm -f "/tmp/.X${DISPLAY#:}-lock" "/tmp/.X11-unix/X${DISPLAY#:}"   # left by a killed session
   setsid Xvfb "$DISPLAY" -screen 0 1024x768x24 >/tmp/efactura-xvfb.log 2>&1 < /dev/null &
 fi
 
 # PostgreSQL: database and user efactura
+# a killed session leaves its socket lock behind, and a live process may by now hold its old PID
+pg_lsclusters -h 15 main | grep -q online || rm -f /var/run/postgresql/.s.PGSQL.* /var/run/postgresql/15-main.pid
 pg_ctlcluster 15 main start 2>/dev/null || true
 for i in $(seq 30); do pg_isready -q -h localhost && break; sleep 1; done
 su postgres -c "psql -q -c \"drop database if exists efactura\" -c \"drop role if exists efactura\" -c \"create role efactura login password 'efactura'\" -c \"create database efactura owner efactura\""

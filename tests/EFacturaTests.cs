@@ -44,9 +44,9 @@ public class EFacturaTests
         Assert.Contains("\"id_solicitare\": \"" + index + "\"", File.ReadAllText(Path.Combine(run.Dir, "eFactura.lista")));
         Assert.Contains("[eFactura_lista] [CIF: " + cui + "] [Nr. zile: 30]: OK", run.Log);
 
-        Run empty = Ef.Start(Ef.Conn(true, Ef.NewCui()), "/E-FACTURA", "/LISTA", "/UID:NEW", "/SILENT");
+        Run empty = Ef.Start(Ef.Conn(true, "RO1"), "/E-FACTURA", "/LISTA", "/UID:NEW", "/SILENT");
         Assert.Contains("Nu exista mesaje in ultimele 30 zile", File.ReadAllText(Path.Combine(empty.Dir, "eFactura.lista")));
-        Assert.Matches(@"\[eFactura_lista\] \[CIF: RO[0-9]+\] \[Nr. zile: 30\]: OK", empty.Log);
+        Assert.Contains("[eFactura_lista] [CIF: RO1] [Nr. zile: 30]: OK", empty.Log);
     }
 
     static void Rows(bool fb, params (long id, string uid, string standard, bool faraValidare, byte[] xml)[] rows)

@@ -4,6 +4,8 @@ namespace eFactura.Tests;
 
 public class TokenTests
 {
+    const string Lista = "prod/FCTEL/rest/listaMesajeFactura?zile=1&cif=RO1";
+
     static List<object[]> Tokens(bool fb) => Ef.Rows(fb, "select tip, access_token, refresh_token from efactura_token order by tip");
 
     [Fact]
@@ -14,25 +16,25 @@ public class TokenTests
         Ef.Start(Ef.Conn(false), "/ALL", "/TOKEN_NEW", "/SILENT");
         var first = Tokens(false);
         Assert.Equal(new[] { "eFactura", "eTransport" }, first.Select(t => (string)t[0]));
-        Assert.Equal(200, await Ef.StubStatus("prod/FCTEL/rest/listaMesajeFactura?zile=1&cif=RO1", (string)first[0][1]));
+        Assert.Equal(200, await Ef.StubStatus(Lista, (string)first[0][1]));
 
         // a second /TOKEN_NEW replaces the token and revokes the one it replaces
         Ef.Start(Ef.Conn(false), "/E-FACTURA", "/TOKEN_NEW", "/SILENT");
         var second = Tokens(false);
         Assert.NotEqual(first[0][1], second[0][1]);
         Assert.Equal(first[1][1], second[1][1]);
-        Assert.Equal(401, await Ef.StubStatus("prod/FCTEL/rest/listaMesajeFactura?zile=1&cif=RO1", (string)first[0][1]));
+        Assert.Equal(401, await Ef.StubStatus(Lista, (string)first[0][1]));
 
         Ef.Start(Ef.Conn(false), "/ALL", "/TOKEN_REFRESH", "/SILENT");
         var refreshed = Tokens(false);
         Assert.Equal(2, refreshed.Count);
         Assert.NotEqual(second[0][2], refreshed[0][2]);
         Assert.NotEqual(second[1][2], refreshed[1][2]);
-        Assert.Equal(200, await Ef.StubStatus("prod/FCTEL/rest/listaMesajeFactura?zile=1&cif=RO1", (string)refreshed[1][1]));
+        Assert.Equal(200, await Ef.StubStatus(Lista, (string)refreshed[1][1]));
 
         Ef.Start(Ef.Conn(false), "/ALL", "/TOKEN_REVOKE", "/SILENT");
         Assert.Empty(Tokens(false));
-        Assert.Equal(401, await Ef.StubStatus("prod/FCTEL/rest/listaMesajeFactura?zile=1&cif=RO1", (string)refreshed[0][1]));
+        Assert.Equal(401, await Ef.StubStatus(Lista, (string)refreshed[0][1]));
     }
 
     [Fact]

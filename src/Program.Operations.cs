@@ -15,12 +15,12 @@ namespace eFactura
 {
     static partial class Program
     {
-        #region DoStuff
+        #region RunOperations
         /// <summary>
         /// e-Factura: upload pentru fiecare rand in asteptare, lista, sau validare / transformare pentru randurile UID-ului rularii.
         /// e-Transport, doar pe Firebird: lista, altfel upload pentru fiecare rand in asteptare. Erorile adunate se arata o data la final.
         /// </summary>
-        private static void DoStuff()
+        private static void RunOperations()
         {
             string callSource = MethodBase.GetCurrentMethod().Name;
 

@@ -169,7 +169,7 @@ namespace eFactura
           {
             // "/UID:NEW" (8 chars) generates a fresh 32-character id; "/UID:" followed by exactly
             // 32 characters (37 total) reuses the given id. Any other length leaves
-            // UNIQUE_RANDOM_ID unset, which makes the Length check before DoStuff throw and end in
+            // UNIQUE_RANDOM_ID unset, which makes the Length check before RunOperations throw and end in
             // the catch.
             if ((args[i].Length == 8) && (args[i].ToUpper().Substring(0, 5) == "/UID:") && (args[i].ToUpper().Substring(5, 3) == "NEW"))
               UNIQUE_RANDOM_ID = RandomString(32);
@@ -365,7 +365,7 @@ namespace eFactura
                   // Requires a 32-character run id. eTransport runs with no other action; eFactura
                   // needs at least one of upload, list, validate or convert.
                   if ((UNIQUE_RANDOM_ID.Length == 32) && ((VAR_IS_ETRANSPORT) || ((VAR_IS_EFACTURA) && (VAR_IS_UPLOAD || VAR_IS_LISTA || VAR_IS_EFACTURA_VALIDARE || VAR_IS_EFACTURA_TRANSFORMARE))))
-                    DoStuff();
+                    RunOperations();
                   else
                     LogError("[" + MethodBase.GetCurrentMethod().Name + "]: Parametri incorecti!");
                 }

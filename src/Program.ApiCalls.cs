@@ -58,20 +58,20 @@ namespace eFactura
                 }
             }
 
-            string ANAF_FunctionaName;
-            string ANAF_FuncationHeader;
+            string comandaANAF;
+            string ANAF_URL;
 
             if (isValidareXML) // Apel ValidareXML()
             {
-                ANAF_FunctionaName = @"prod/FCTEL/rest/validare";
-                ANAF_FuncationHeader = SETARI_URL_API + ANAF_FunctionaName + @"/" + xmlStandard.ToUpper();
+                comandaANAF = @"prod/FCTEL/rest/validare";
+                ANAF_URL = SETARI_URL_API + comandaANAF + @"/" + xmlStandard.ToUpper();
             }
             else // Apel XML2PDF()
             {
-                ANAF_FunctionaName = @"prod/FCTEL/rest/transformare";
+                comandaANAF = @"prod/FCTEL/rest/transformare";
                 // With xmlNoValidation the path gets a trailing "/DA". For example, FCN becomes
                 // ".../transformare/FCN/DA".
-                ANAF_FuncationHeader = SETARI_URL_API + ANAF_FunctionaName + @"/" + xmlStandard.ToUpper() + (xmlNoValidation ? "/DA" : string.Empty);
+                ANAF_URL = SETARI_URL_API + comandaANAF + @"/" + xmlStandard.ToUpper() + (xmlNoValidation ? "/DA" : string.Empty);
             }            
 
             var MAX_TRIES = 0;
@@ -90,7 +90,7 @@ namespace eFactura
                 {
                     HttpWebResponse httpWebResponse = null;
 
-                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_FuncationHeader);
+                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_URL);
 
                     requestAPI.CookieContainer = new CookieContainer();
 
@@ -130,7 +130,7 @@ namespace eFactura
                     {
                         // Runs only after a response arrived; if it reports not OK, the status
                         // stays -1 and no body is read.
-                        RESULT_ANAF_API_CALLS_NEW result = ANAF_API_CALLS_NEW(myToken, ANAF_FunctionaName);
+                        RESULT_ANAF_API_CALLS_NEW result = ANAF_API_CALLS_NEW(myToken, comandaANAF);
 
                         if (result.IsOK)
                         {
@@ -360,7 +360,7 @@ namespace eFactura
             // VAR_IS_TEST chooses the test or prod path; the same string is passed to
             // ANAF_API_CALLS_NEW.
             string comandaANAF = ((VAR_IS_TEST ? "test" : "prod") + @"/ETRANSPORT/ws/v1/upload");
-            string ANAF_FuncationHeader = SETARI_URL_API + comandaANAF + @"/ETRANSP/" + CONN_CUI + @"/2";
+            string ANAF_URL = SETARI_URL_API + comandaANAF + @"/ETRANSP/" + CONN_CUI + @"/2";
 
             int nRetvalHttpStatus = -1;
 
@@ -383,7 +383,7 @@ namespace eFactura
                 {
                     HttpWebResponse httpWebResponse = null;
 
-                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_FuncationHeader);
+                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_URL);
 
                     requestAPI.CookieContainer = new CookieContainer();
 
@@ -430,7 +430,7 @@ namespace eFactura
                         {
                             httpStatusCode = (int)httpWebResponse.StatusCode; // 200 = OK / 404 = Download failed / 
 
-                            LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + httpStatusCode.ToString());
+                            LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + httpStatusCode.ToString());
 
                             using (var stream = httpWebResponse.GetResponseStream())
                             {
@@ -440,18 +440,18 @@ namespace eFactura
                                 }
                             }
 
-                            LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]:" + Environment.NewLine + (responseAsString != null && responseAsString.Length > 0 ? responseAsString : "<EMPTY>"));
+                            LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]:" + Environment.NewLine + (responseAsString != null && responseAsString.Length > 0 ? responseAsString : "<EMPTY>"));
                         }
                         else
                         {
                             httpWebResponse.Close();
 
-                            LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + httpStatusCode.ToString() + " (" + result.ErrorMessage + ")");
+                            LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + httpStatusCode.ToString() + " (" + result.ErrorMessage + ")");
                         }
                     }
                     else
                     {
-                        LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + httpStatusCode.ToString() + " (Connection error)");
+                        LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + httpStatusCode.ToString() + " (Connection error)");
                     }
 
                     // Only 200 and 404 bodies are interpreted; any other status is returned
@@ -480,7 +480,7 @@ namespace eFactura
                             // answer with neither is stored as an error with empty text.
                             if ((responseCode.Length == 0) && (index_incarcare.Length > 0))
                             {
-                                LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: OK (index_incarcare=" + index_incarcare + (eTransport_UIT.Length > 0 ? "; UIT=" + eTransport_UIT : string.Empty) + ")");
+                                LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: OK (index_incarcare=" + index_incarcare + (eTransport_UIT.Length > 0 ? "; UIT=" + eTransport_UIT : string.Empty) + ")");
 
                                 FirebirdCommand.CommandText = @"execute procedure pr_etransport_raspuns(@Param_IN_ID_ETRANSPORT, @Param_TIP_RASPUNS, @Param_TEXT_RASPUNS);";
                                 FirebirdCommand.Parameters.Clear();
@@ -499,7 +499,7 @@ namespace eFactura
                             }
                             else
                             {
-                                LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: ERROR (" + responseCode + ")");
+                                LogError("[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: ERROR (" + responseCode + ")");
 
                                 FirebirdCommand.CommandText = @"execute procedure pr_etransport_raspuns(@Param_IN_ID_ETRANSPORT, @Param_TIP_RASPUNS, @Param_TEXT_RASPUNS);";
                                 FirebirdCommand.Parameters.Clear();
@@ -522,11 +522,11 @@ namespace eFactura
                 }
                 catch (WebException webExp)
                 {
-                    LogError("[" + MethodBase.GetCurrentMethod().Name + " - WebException] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: " + webExp.Message);
+                    LogError("[" + MethodBase.GetCurrentMethod().Name + " - WebException] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: " + webExp.Message);
 
                     int nException = GetWebExceptionStatusCode(ref webExp); // 403 = Forbidden (no down) / 400 = Bad request (no retry) / {-1, -2} Internal errors / ...
 
-                    LogError("[" + MethodBase.GetCurrentMethod().Name + " - WebException] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + nException.ToString());
+                    LogError("[" + MethodBase.GetCurrentMethod().Name + " - WebException] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: HttpStatusCode = " + nException.ToString());
 
                     // A 403 from here keeps the loop going. Any other code, including the internal
                     // negative codes other than -1, ends it.
@@ -536,7 +536,7 @@ namespace eFactura
                 {
                     // The result is left as it was, so a first-attempt exception here (still -1)
                     // leads to another try.
-                    LogError("[" + MethodBase.GetCurrentMethod().Name + " - Exception] [URL: " + ANAF_FuncationHeader + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: " + exp.Message);
+                    LogError("[" + MethodBase.GetCurrentMethod().Name + " - Exception] [URL: " + ANAF_URL + "] [" + tipTrimitere + "] [ID e-Transport: " + id_eTransport + "]: " + exp.Message);
                 }
 
                 // Delay transparent in cazul aceasta.
@@ -563,11 +563,11 @@ namespace eFactura
         /// </summary>
         private static int eTransport_lista(Token myToken, string cif, int nrZile)
         {
-            string request = (VAR_IS_TEST ? "test" : "prod") + @"/ETRANSPORT/ws/v1/lista";
+            string comandaANAF = (VAR_IS_TEST ? "test" : "prod") + @"/ETRANSPORT/ws/v1/lista";
 
             // Days come before the CIF in the path. For example, nrZile 7 gives ".../lista/7/"
             // followed by cif.
-            string ANAF_FuncationHeader = SETARI_URL_API + request + @"/" + nrZile.ToString() + @"/" + cif;
+            string ANAF_URL = SETARI_URL_API + comandaANAF + @"/" + nrZile.ToString() + @"/" + cif;
 
             int nRetvalHttpStatus = -1;
 
@@ -589,7 +589,7 @@ namespace eFactura
                 {
                     HttpWebResponse httpWebResponse = null;
 
-                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_FuncationHeader);
+                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_URL);
 
                     requestAPI.CookieContainer = new CookieContainer();
 
@@ -617,7 +617,7 @@ namespace eFactura
 
                     if (httpWebResponse != null)
                     {
-                        RESULT_ANAF_API_CALLS_NEW result = ANAF_API_CALLS_NEW(myToken, request);
+                        RESULT_ANAF_API_CALLS_NEW result = ANAF_API_CALLS_NEW(myToken, comandaANAF);
 
                         if (result.IsOK)
                         {

@@ -84,7 +84,7 @@ namespace eFactura
         /// Apel API cu re-incercarile din eTransport_upload_v2: raspunsul 200/404 il interpreteaza "raspuns" (-1 cand nu e
         /// folosibil), alt status se intoarce asa cum e. Se reincearca doar -1 si 403, de cel mult MAX_RETRIES ori.
         /// </summary>
-        private static int ANAF_API_CALL(Token myToken, string comandaANAF, string ANAF_FuncationHeader, byte[] body, string logHeader, Func<int, string, int> raspuns)
+        private static int ANAF_API_CALL(Token myToken, string comandaANAF, string ANAF_URL, byte[] body, string logHeader, Func<int, string, int> raspuns)
         {
             int nRetvalHttpStatus = -1;
 
@@ -97,7 +97,7 @@ namespace eFactura
 
                 try
                 {
-                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_FuncationHeader);
+                    HttpWebRequest requestAPI = (HttpWebRequest)WebRequest.Create(ANAF_URL);
 
                     requestAPI.Method = (body == null) ? "GET" : "POST";
                     requestAPI.ContentType = (body == null) ? "*/*" : "text/plain";
@@ -163,14 +163,14 @@ namespace eFactura
         {
             string comandaANAF = (VAR_IS_TEST ? "test" : "prod") + @"/FCTEL/rest/upload";
             byte[] xmlBody = Encoding.UTF8.GetBytes(XML);
-            string ANAF_FuncationHeader = SETARI_URL_API + comandaANAF + @"?standard=" + (eFactura_XML_GetStandard(ref xmlBody) == "FCN" ? "CN" : "UBL") + @"&cif=" + CONN_CUI;
-            string logHeader = "[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_FuncationHeader + "] [ID e-Factura: " + id_efactura + "]";
+            string ANAF_URL = SETARI_URL_API + comandaANAF + @"?standard=" + (eFactura_XML_GetStandard(ref xmlBody) == "FCN" ? "CN" : "UBL") + @"&cif=" + CONN_CUI;
+            string logHeader = "[" + MethodBase.GetCurrentMethod().Name + "] [URL: " + ANAF_URL + "] [ID e-Factura: " + id_efactura + "]";
             string sqlRaspuns = ((CONN_TYPE == TipBazaDate.Firebird) ? "execute procedure " : "select ") + @"pr_efactura_raspuns(@P0, @P1, @P2)";
 
             if ((myToken.access_token.Length <= 0) || (XML.Length <= 0) || (id_efactura.Length <= 0))
                 return -1;
 
-            return ANAF_API_CALL(myToken, comandaANAF, ANAF_FuncationHeader, xmlBody, logHeader, (httpStatusCode, responseAsString) =>
+            return ANAF_API_CALL(myToken, comandaANAF, ANAF_URL, xmlBody, logHeader, (httpStatusCode, responseAsString) =>
             {
                 XPathNavigator header;
                 try
@@ -211,13 +211,13 @@ namespace eFactura
         private static int eFactura_lista(Token myToken, string cif, int nrZile)
         {
             string comandaANAF = (VAR_IS_TEST ? "test" : "prod") + @"/FCTEL/rest/listaMesajeFactura";
-            string ANAF_FuncationHeader = SETARI_URL_API + comandaANAF + @"?zile=" + nrZile.ToString() + @"&cif=" + cif;
+            string ANAF_URL = SETARI_URL_API + comandaANAF + @"?zile=" + nrZile.ToString() + @"&cif=" + cif;
             string logHeader = "[" + MethodBase.GetCurrentMethod().Name + "] [CIF: " + cif + "] [Nr. zile: " + nrZile.ToString() + "]";
 
             if ((myToken.access_token.Length <= 0) || (cif.Length <= 0) || (nrZile <= 0))
                 return -1;
 
-            return ANAF_API_CALL(myToken, comandaANAF, ANAF_FuncationHeader, null, logHeader, (httpStatusCode, responseAsString) =>
+            return ANAF_API_CALL(myToken, comandaANAF, ANAF_URL, null, logHeader, (httpStatusCode, responseAsString) =>
             {
                 if (!JSON_IsValid(responseAsString))
                     return -1;

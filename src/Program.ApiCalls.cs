@@ -397,13 +397,13 @@ namespace eFactura
 
                     // The length is counted in UTF-8 bytes, not characters, so non-ASCII text in
                     // the XML still gets a correct ContentLength.
-                    byte[] ZIP_in_memory = Encoding.UTF8.GetBytes(XML);
+                    byte[] xmlBody = Encoding.UTF8.GetBytes(XML);
 
-                    requestAPI.ContentLength = ZIP_in_memory.Length;
+                    requestAPI.ContentLength = xmlBody.Length;
 
                     using (var stream = requestAPI.GetRequestStream())
                     {
-                        stream.Write(ZIP_in_memory, 0, ZIP_in_memory.Length);
+                        stream.Write(xmlBody, 0, xmlBody.Length);
                     }
 
                     // Daca exista eroare de WEEB, atunci trebuie tratata intr-o alta exceptie...

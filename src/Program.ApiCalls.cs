@@ -74,7 +74,7 @@ namespace eFactura
                 ANAF_URL = SETARI_URL_API + comandaANAF + @"/" + xmlStandard.ToUpper() + (xmlNoValidation ? "/DA" : string.Empty);
             }            
 
-            var MAX_TRIES = 0;
+            var nTries = 0;
 
             do
             {
@@ -332,12 +332,12 @@ namespace eFactura
                 if (stopForError)
                     break;
 
-                MAX_TRIES++;
-            } while (MAX_TRIES < 5);
+                nTries++;
+            } while (nTries < MAX_RETRIES);
 
-            // MAX_TRIES reaches 5 only when every attempt ended without stopForError; a break
-            // always leaves it below 5.
-            if (MAX_TRIES >= 5)
+            // nTries reaches MAX_RETRIES only when every attempt ended without stopForError; a break
+            // always leaves it below that.
+            if (nTries >= MAX_RETRIES)
             {
                 LogError("[" + MethodBase.GetCurrentMethod().Name + " - " + (isValidareXML ? "ValidareXML" : "XML2PDF") + "] [ID e-Factura: " + id_operatie + "] [XML Standard: " + xmlStandard + "] [XML NoValidation: " + (xmlNoValidation ? "true" : "false") + "]: Eroare ANAF - s-a atins numarul maxim de incercari!");
 
@@ -373,7 +373,7 @@ namespace eFactura
                 return nRetvalHttpStatus;
             }
 
-            var MAX_TRIES = 0;
+            var nTries = 0;
 
             do
             {
@@ -547,8 +547,8 @@ namespace eFactura
                 if ((nRetvalHttpStatus != -1) && (nRetvalHttpStatus != 403))
                     break;
 
-                MAX_TRIES++;
-            } while (MAX_TRIES < 5);
+                nTries++;
+            } while (nTries < MAX_RETRIES);
 
             return nRetvalHttpStatus;
         }
@@ -579,7 +579,7 @@ namespace eFactura
                 return nRetvalHttpStatus;
             }
 
-            var MAX_TRIES = 0;
+            var nTries = 0;
 
             do
             {
@@ -707,8 +707,8 @@ namespace eFactura
                 if ((nRetvalHttpStatus != -1) && (nRetvalHttpStatus != 403))
                     break;
 
-                MAX_TRIES++;
-            } while (MAX_TRIES < 5);
+                nTries++;
+            } while (nTries < MAX_RETRIES);
 
             return nRetvalHttpStatus;
         }

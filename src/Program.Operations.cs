@@ -88,7 +88,7 @@ namespace eFactura
         {
             int nRetvalHttpStatus = -1;
 
-            var MAX_TRIES = 0;
+            var nTries = 0;
 
             do
             {
@@ -147,8 +147,8 @@ namespace eFactura
                 if ((nRetvalHttpStatus != -1) && (nRetvalHttpStatus != 403))
                     break;
 
-                MAX_TRIES++;
-            } while (MAX_TRIES < MAX_RETRIES);
+                nTries++;
+            } while (nTries < MAX_RETRIES);
 
             return nRetvalHttpStatus;
         }

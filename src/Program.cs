@@ -97,14 +97,13 @@ namespace eFactura
       try
       {
         bool connected = false;
-        byte[] base64EncodedBytes = Convert.FromBase64String(args[0]);
-        string fbConnStr = System.Text.Encoding.UTF8.GetString(base64EncodedBytes);
-        if (fbConnStr.Contains("{|#|}"))
+        string connParams = Encoding.UTF8.GetString(Convert.FromBase64String(args[0]));
+        if (connParams.Contains("{|#|}"))
         {
           // Fields are separated by the literal "{|#|}". StringSplitOptions.None keeps empty
           // fields so the length checks below count positions exactly; an empty field fails the
           // check rather than shifting later values.
-          string[] arrConnParams = fbConnStr.Split(new string[] { "{|#|}" }, StringSplitOptions.None);
+          string[] arrConnParams = connParams.Split(new string[] { "{|#|}" }, StringSplitOptions.None);
 
           if (arrConnParams[0].ToUpper() == "FB")
           {

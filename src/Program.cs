@@ -262,35 +262,33 @@ namespace eFactura
           // otherwise it is rejected here.
           if ((VAR_IS_EFACTURA) || ((VAR_IS_ETRANSPORT) && (CONN_TYPE == TipBazaDate.Firebird)))
           {
-            bool fb_Connection = false;
-            bool fb_LoadSettings = false;
+            bool db_Connection = false;
+            bool db_LoadSettings = false;
 
             if (CONN_TYPE == TipBazaDate.Firebird)
             {
               if (FB_TestConnection(true, UNIQUE_RANDOM_ID))
               {
-                fb_Connection = true;
+                db_Connection = true;
                 if (FB_LoadSettings())
-                  fb_LoadSettings = true;
+                  db_LoadSettings = true;
               }
             }
             else if (CONN_TYPE == TipBazaDate.PostgreSQL)
             {
               if (PG_TestConnection(true, UNIQUE_RANDOM_ID))
               {
-                // The fb_ prefixed flags are shared by both database types and mean "DB connected"
-                // and "settings loaded" regardless of engine.
-                fb_Connection = true;
+                db_Connection = true;
                 if (PG_LoadSettings())
-                  fb_LoadSettings = true;
+                  db_LoadSettings = true;
               }
             }
 
-            if (fb_Connection)
+            if (db_Connection)
             {
               LogError("[" + MethodBase.GetCurrentMethod().Name + "]: Conexiune DB - OK!");
 
-              if (fb_LoadSettings)
+              if (db_LoadSettings)
               {
                 if (flg_Token_New)
                 {

@@ -185,7 +185,7 @@ namespace eFactura
                             {
                                 LogError("[" + MethodBase.GetCurrentMethod().Name + " - " + (isValidareXML ? "ValidareXML" : "XML2PDF") + "] [ID e-Factura: " + id_operatie + "] [XML Standard: " + xmlStandard + "] [XML NoValidation: " + (xmlNoValidation ? "true" : "false") + "]:" + Environment.NewLine + (responseAsString != null && responseAsString.Length > 0 ? responseAsString : "<EMPTY>"));
 
-                                string state = Program.RemoveDiacritics(JSON_eFactura_ReadField(responseAsString, "stare"));
+                                string state = Program.RemoveDiacritics(JSON_ReadField(responseAsString, "stare"));
                                 string nonAuthErr = Program.RemoveDiacritics(JSON_eFactura_NonAuth_Error(responseAsString, nHttpStatusCode));
 
                                 // Any error found in the body overrides "stare", so the database
@@ -473,8 +473,8 @@ namespace eFactura
                         if (JSON_IsValid(responseAsString))
                         {
                             string responseCode = JSON_eTransport_Error(responseAsString, httpStatusCode);
-                            string index_incarcare = JSON_eTransport_IndexIncarcare(responseAsString, @"index_incarcare");
-                            string eTransport_UIT = JSON_eTransport_UIT(responseAsString, @"UIT");
+                            string index_incarcare = JSON_ReadField(responseAsString, @"index_incarcare");
+                            string eTransport_UIT = JSON_ReadField(responseAsString, @"UIT");
 
                             // Success needs both no error text and a non-empty index_incarcare; an
                             // answer with neither is stored as an error with empty text.

@@ -191,7 +191,7 @@ namespace eFactura
             }
         }
 
-        private static string JSON_eFactura_ReadField(string json, string field)
+        private static string JSON_ReadField(string json, string field)
         {
             try
             {
@@ -203,16 +203,6 @@ namespace eFactura
             {
                 return string.Empty;
             }
-        }
-
-        private static string JSON_eTransport_IndexIncarcare(string json, string field)
-        {
-            return JSON_eFactura_ReadField(json, field);
-        }
-
-        private static string JSON_eTransport_UIT(string json, string field)
-        {
-            return JSON_eFactura_ReadField(json, field);
         }
 
         // Textele campului "field" din elementele listei "array" (de ex. Messages[].message), despartite prin "; ".
@@ -234,7 +224,7 @@ namespace eFactura
 
         private static string JSON_eFactura_NonAuth_Error(string json, int httpStatusCode)
         {
-            string eroare = JSON_eFactura_ReadField(json, "eroare");
+            string eroare = JSON_ReadField(json, "eroare");
             if (eroare.Length == 0)
                 eroare = JSON_ReadArrayField(json, "Messages", "message");
 
@@ -245,7 +235,7 @@ namespace eFactura
         {
             string eroare = JSON_ReadArrayField(json, "Errors", "errorMessage");
             if (eroare.Length == 0)
-                eroare = JSON_eFactura_ReadField(json, "eroare");
+                eroare = JSON_ReadField(json, "eroare");
 
             return JSON_HttpError(json, httpStatusCode, eroare);
         }
@@ -256,9 +246,9 @@ namespace eFactura
             if ((eroare.Length > 0) || (httpStatusCode == 200))
                 return eroare;
 
-            eroare = JSON_eFactura_ReadField(json, "message");
+            eroare = JSON_ReadField(json, "message");
 
-            return (eroare.Length > 0) ? eroare : JSON_eFactura_ReadField(json, "error");
+            return (eroare.Length > 0) ? eroare : JSON_ReadField(json, "error");
         }
 
         /// <summary>
